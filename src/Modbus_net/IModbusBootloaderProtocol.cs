@@ -53,7 +53,7 @@ namespace Modbus_net
             // The echo check only runs on OK, so a transport error is returned as is and still
             // counted.
             IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iRadus, iradlen);
-            if (st == Result.OK)
+            if (st == Result.SUCCESS)
             {
                 // The reply must be exactly 3 bytes long and echo the subcommand; otherwise it is
                 // reported as a format error.
@@ -78,7 +78,7 @@ namespace Modbus_net
             byte[] iReadus;
             int iRadlen = 22;
             IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iReadus, iRadlen);
-            if (st == Result.OK)
+            if (st == Result.SUCCESS)
             {
                 // Accepts replies of 22 bytes or longer. Values are read little-endian at fixed
                 // offsets, and the ref arguments keep their old values on any failure.
@@ -118,7 +118,7 @@ namespace Modbus_net
             byte[] iReadus;
             int iRadLen = 3;
             IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iReadus, iRadLen);
-            if (st == Result.OK)
+            if (st == Result.SUCCESS)
             {
                 if (iReadus.Length!=iRadLen || iReadus[2]!=radus[2])
                     st = Result.RESPONSEFORMATERROR;
@@ -148,7 +148,7 @@ namespace Modbus_net
             byte[] iReadus;
             int iRadLen = 3;
             IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iReadus, iRadLen);
-            if (st == Result.OK)
+            if (st == Result.SUCCESS)
             {
                 if (iReadus.Length != iRadLen || iReadus[2]!=radus[2])
                     st = Result.RESPONSEFORMATERROR;
@@ -168,7 +168,7 @@ namespace Modbus_net
             byte[] iReadus;
             int iRadLen = 5;
             IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iReadus, iRadLen);
-            if (st == Result.OK)
+            if (st == Result.SUCCESS)
             {
                 // The valid flag is read from index 4 and is left unchanged on failure.
                 if (iReadus.Length >= iRadLen && iReadus[2] == radus[2])
@@ -191,7 +191,7 @@ namespace Modbus_net
             byte[] iReadus;
             int iRadLen = 3;
             IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iReadus, iRadLen);
-            if (st == Result.OK)
+            if (st == Result.SUCCESS)
             {
                 if (iReadus.Length != iRadLen || iReadus[2]!=radus[2])
                     st = Result.RESPONSEFORMATERROR;
@@ -213,7 +213,7 @@ namespace Modbus_net
             // A 3 byte echo is required, so a device that jumps to its application without
             // answering is reported as a failure.
             IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iReadus, iRadLen);
-            if (st == Result.OK)
+            if (st == Result.SUCCESS)
             {
                 if (iReadus.Length != iRadLen || iReadus[2]!=radus[2])
                     st = Result.RESPONSEFORMATERROR;

@@ -78,6 +78,8 @@ namespace Modbus_net
                             return Result.CHANNELNOTOPEN;
                         }
                     }
+                    else
+                        break;
                 }
             }
             while ((result != Result.SUCCESS) && (trycount<this.Tries));

@@ -20,9 +20,11 @@ namespace Modloader
 
         public static void Disable()
         {
-            // Calling Disable twice saves the null writer, so Enable can no longer bring the
-            // console back.
-            sDefaultOut = Console.Out;
+            // Only the first Disable saves the writer, so Enable always brings the console back.
+            if (sDefaultOut == null)
+            {
+                sDefaultOut = Console.Out;
+            }
 
             Console.SetOut(new NulTextWriter());
         }

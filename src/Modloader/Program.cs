@@ -140,6 +140,8 @@ namespace Modloader
                 AppPort = (ushort)cmdOppPort.Value;
                 BootloaderIpAddress = (string)cmdBootloaderIpAddress;
                 BootloaderPort = (ushort)cmdBootloaderPort.Value;
+                try { CreateIPEndPoint(AppIpAddress, AppPort); CreateIPEndPoint(BootloaderIpAddress, BootloaderPort); }
+                catch (FormatException e) { Console.WriteLine(e.Message + "\n"); Console.Write(cmdLine.HelpScreen()); LogCommandLineError("Global return code: " + ExitCode.CommandLineError.ToString(), args); return (int)ExitCode.CommandLineError; }
             }
             // store slave id
             AppSlaveId = (byte)cmdSlaveID.Value;
@@ -189,8 +191,7 @@ namespace Modloader
             // ran.
             if (Modbus.IsOpen) {Modbus.Close();}
 
-            // The hint always names Log.txt, even when -l chose another file.
-            Console.WriteLine("See log file Log.txt for details...");
+            Console.WriteLine("See log file " + LogFile + " for details...");
             Output.Line("Global return code: " + ReturnCode.ToString());
             return (int)ReturnCode;
         }
@@ -222,9 +223,8 @@ namespace Modloader
                 // Only the EEPROM file sets ChecksumOffset; the application file keeps whatever
                 // DataFile defaults to.
                 ExternEepromFile.ChecksumOffset = 8;
-                // The result of loadFile is discarded here, so a load failure shows up only
-                // through verifyChecksum.
-                ExternEepromFile.loadFile();
+                result = ExternEepromFile.loadFile();
+                if (result != ExitCode.Success) { return result; }
                 result = ExternEepromFile.verifyChecksum();
                 if (result != ExitCode.Success) { return result; }
             }
@@ -582,9 +582,7 @@ namespace Modloader
             else
             {
                 Output.Line("ERROR: Sending 'program valid request' failed: " + ModbusRet.ToString());
-                // A failed validity request returns CommunicationInitError, not
-                // UpdateCommunicationError.
-                return ExitCode.CommunicationInitError;
+                return ExitCode.UpdateCommunicationError;
             }
             return ExitCode.Success;
         }
@@ -641,8 +639,8 @@ namespace Modloader
         }
 
         /// <summary>
-        /// Both parse failures throw FormatException. The caller does not catch it, so a bad IP
-        /// address or port ends the program with an exception.
+        /// Both parse failures throw FormatException. Main calls it once for each address after
+        /// parsing, so a bad IP address ends as a command line error.
         /// </summary>
         static System.Net.IPEndPoint CreateIPEndPoint(string ip, int port)
         {

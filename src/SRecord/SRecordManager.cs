@@ -291,7 +291,7 @@ namespace SRecord
 						// A gap of 3 bytes, from 0x1010 to 0x1013, becomes 6 'F' characters.
 						nPadCount *= 2;   // Padding is counted in number of nibbles for address calculations
 						// padded characters to contiguous record.
-						if (nPadCount + rec.Data.Length < recordSize)
+						if ((mergedRecs + rec.Data).Length + nPadCount <= recordSize)
 						{
 							mergedRecs = PadRecord(mergedRecs, nPadCount);
 							mergedRecs = mergedRecs + rec.Data;
@@ -459,9 +459,9 @@ namespace SRecord
 						nrecByteCount = rec.DataByteCount;
 						nSearch++;
 					}
-					else if (rec.MemoryAddress == nrecAddress + nrecByteCount)
+					else if (rec.MemoryAddress >= nrecAddress + nrecByteCount)
 					{
-						// This record immediately follows the previous record
+						// This record starts at or after the end of the previous record
 						nrecAddress = rec.MemoryAddress;
 						nrecByteCount = rec.DataByteCount;
 					}
