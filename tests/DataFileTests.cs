@@ -38,13 +38,13 @@ namespace Modloader.Tests
             string path = MotFile.Write(Path.Combine(dir, "app.mot"), 0, (0, MotFile.App(0xBEEF, 1, 2, 3, 4)));
             string[] lines = File.ReadAllLines(path);
 
-            lines[5] = MotFile.S1Line(0x80, new byte[32]);
+            lines[4] = MotFile.S1Line(0x80, new byte[32]);
             File.WriteAllLines(path, lines);
             AppDataFile file = Load(path, out ExitCode loaded);
             Assert.Equal(ExitCode.Success, loaded);
             Assert.Equal(ExitCode.SRecordFileError, file.verifyChecksum());
 
-            lines[5] = lines[5].Substring(0, 20);
+            lines[4] = lines[4].Substring(0, 20);
             File.WriteAllLines(path, lines);
             Load(path, out loaded);
             Assert.Equal(ExitCode.SRecordFileError, loaded);
