@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using ConsolelogSpace;
 using Modbus_net;
 using Xunit;
@@ -80,6 +81,24 @@ namespace Modloader.Tests
             Assert.Equal("ILLEGAL FUNCTION (Exception 1)", IModbusProtocol.GetResultText(Result.ILLEGALFUNCTION));
             Assert.Equal((5u, 1u), (modbus.SuccessCount, modbus.IllegalFuncExceptionCount));
             modbus.Close();
+        }
+
+        /// <summary>
+        /// Some loopback connects complete at once and share one completed wait handle: closing
+        /// it made every later such connect throw ObjectDisposedException.
+        /// </summary>
+        [Fact]
+        public void TcpChannelKeepsConnectingAfterConnectsThatCompleteAtOnce()
+        {
+            using TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            for (int i = 0; i < 2000; i++)
+            {
+                TCPChannel channel = new TCPChannel((IPEndPoint)listener.LocalEndpoint) { ConnectTimeout = 1000 };
+                channel.Open();
+                listener.AcceptTcpClient().Close();
+                channel.Close();
+            }
         }
     }
 }

@@ -200,8 +200,10 @@ namespace Modbus_net
 			}
 			finally
 			{
-				// The wait handle is released on both the success and timeout paths.
-				wait.Close();
+				// A connect that completed at once hands back a shared, already completed handle
+				// that later connects use too, so only a handle of its own is released.
+				if(!result.CompletedSynchronously)
+					wait.Close();
 			}
 		}
 	}
