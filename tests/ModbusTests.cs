@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using ConsolelogSpace;
 using Modbus_net;
 using Xunit;
@@ -99,6 +101,29 @@ namespace Modloader.Tests
                 listener.AcceptTcpClient().Close();
                 channel.Close();
             }
+        }
+
+        /// <summary>
+        /// A failed Open leaves no stream, and Close must still clean up. Reopen makes a new
+        /// client, which must keep the read timeout set before it.
+        /// </summary>
+        [Fact]
+        public void TcpChannelClosesAfterAFailedOpenAndKeepsItsReadTimeoutOverReopen()
+        {
+            TCPChannel refused = new TCPChannel(new IPEndPoint(IPAddress.Loopback, Processes.FreePort())) { ConnectTimeout = 1000 };
+            Assert.ThrowsAny<SocketException>(refused.Open);
+            refused.Close();
+
+            using TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            TCPChannel channel = new TCPChannel((IPEndPoint)listener.LocalEndpoint) { ConnectTimeout = 1000, ReadTimeout = 200 };
+            channel.Open();
+            channel.Reopen();
+            using TcpClient silent = listener.AcceptTcpClient(), reopened = listener.AcceptTcpClient();
+            byte[] buffer = new byte[1];
+            Task<ushort> read = Task.Run(() => channel.Read(ref buffer, 0, 1));
+            Assert.IsType<IOException>(Assert.Throws<AggregateException>(() => read.Wait(5000)).InnerException);
+            channel.Close();
         }
     }
 }

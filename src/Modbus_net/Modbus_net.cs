@@ -110,6 +110,8 @@ namespace Modbus_net
 		NetworkStream mStream;
 		IPEndPoint mDestination;
 		uint mConnectTimeout;
+		uint mWriteTimeout;
+		uint mReadTimeout;
        	    		 
 		public TCPChannel(IPEndPoint endPoint)
 		{
@@ -127,15 +129,15 @@ namespace Modbus_net
 		}
 		public void Reopen()
 		{
-			// A TcpClient cannot connect again once closed, so a fresh one replaces it before
-			// Open.
+			// A TcpClient cannot connect again once closed, so a fresh one, with the same
+			// timeouts, replaces it before Open.
 			mConnection.Close();
-			mConnection=new TcpClient();
+			mConnection=new TcpClient() { SendTimeout=(int)mWriteTimeout, ReceiveTimeout=(int)mReadTimeout };
 			Open();
 		}
 		public void Close()
 		{
-			mStream.Dispose();
+			mStream?.Dispose();
 			mConnection.Close();
 		}
 
@@ -149,8 +151,8 @@ namespace Modbus_net
 						
 		public uint ConnectTimeout { get { return mConnectTimeout; } set { mConnectTimeout=value; } }
 					
-		public uint WriteTimeout { get { return (uint)mConnection.SendTimeout; } set { mConnection.SendTimeout=(int)value; } }
-		public uint ReadTimeout { get { return (uint)mConnection.ReceiveTimeout; } set { mConnection.ReceiveTimeout=(int)value; } }
+		public uint WriteTimeout { get { return (uint)mConnection.SendTimeout; } set { mWriteTimeout=value; mConnection.SendTimeout=(int)value; } }
+		public uint ReadTimeout { get { return (uint)mConnection.ReceiveTimeout; } set { mReadTimeout=value; mConnection.ReceiveTimeout=(int)value; } }
 
 		public bool UseCharacterTimeout { get { return false; } }
 		public bool UseAutoReconnect { get { return true; } }
