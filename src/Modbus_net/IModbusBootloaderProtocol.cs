@@ -43,25 +43,25 @@ namespace Modbus_net
         public IModbusProtocol.Result BootloaderReset(byte address)
         { 
             // send bootloader command: $DE, $48, 0x28, check, check
-            byte[] radus = new byte[256];
-            int radtop = 0;
-            radus[radtop++] = address;
-            radus[radtop++] = BootloaderFunctioncode;
-            radus[radtop++] = (byte)Subcommand.RESET;
-            byte[] iRadus;
-            int iradlen = 3;
+            byte[] buffer = new byte[256];
+            int buflen = 0;
+            buffer[buflen++] = address;
+            buffer[buflen++] = BootloaderFunctioncode;
+            buffer[buflen++] = (byte)Subcommand.RESET;
+            byte[] response;
+            int resplen = 3;
             // The echo check only runs on OK, so a transport error is returned as is and still
             // counted.
-            IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iRadus, iradlen);
-            if (st == Result.SUCCESS)
+            IModbusProtocol.Result result = this.ProtocolSendReceive(buffer, buflen, out response, resplen);
+            if (result == Result.SUCCESS)
             {
                 // The reply must be exactly 3 bytes long and echo the subcommand; otherwise it is
                 // reported as a format error.
-                if (iRadus.Length != iradlen || iRadus[2]!=radus[2])
-                    st = Result.RESPONSEFORMATERROR;
+                if (response.Length != resplen || response[2]!=buffer[2])
+                    result = Result.RESPONSEFORMATERROR;
             }
-            AdjustResultCounters(st);
-            return st;
+            AdjustResultCounters(result);
+            return result;
         }
 
 
@@ -70,156 +70,156 @@ namespace Modbus_net
         // So be sure to initialize the arguments - the're also used to pass cached values if needed.
         public IModbusProtocol.Result BootloaderGetInfo(byte address, ref UInt16 BootloaderSignature, ref UInt16[] BootloaderVersion, ref byte AppIsValid,ref UInt16[] AppVersion, ref byte ExternEepromIsValid)
         {
-            byte[] radus = new byte[256];
-            int radtop = 0;
-            radus[radtop++] = address;
-            radus[radtop++] = BootloaderFunctioncode;
-            radus[radtop++] = (byte)Subcommand.GETINFO;
-            byte[] iReadus;
-            int iRadlen = 22;
-            IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iReadus, iRadlen);
-            if (st == Result.SUCCESS)
+            byte[] buffer = new byte[256];
+            int buflen = 0;
+            buffer[buflen++] = address;
+            buffer[buflen++] = BootloaderFunctioncode;
+            buffer[buflen++] = (byte)Subcommand.GETINFO;
+            byte[] response;
+            int resplen = 22;
+            IModbusProtocol.Result result = this.ProtocolSendReceive(buffer, buflen, out response, resplen);
+            if (result == Result.SUCCESS)
             {
                 // Accepts replies of 22 bytes or longer. Values are read little-endian at fixed
                 // offsets, and the ref arguments keep their old values on any failure.
-                if (iReadus.Length >= iRadlen && iReadus[2]==radus[2])
+                if (response.Length >= resplen && response[2]==buffer[2])
                 {
-                    BootloaderSignature = System.BitConverter.ToUInt16(iReadus, 4);
+                    BootloaderSignature = System.BitConverter.ToUInt16(response, 4);
                     // The version arrays must already be allocated, with at least 3 entries for
                     // BootloaderVersion and 4 for AppVersion, or these writes throw.
-                    BootloaderVersion[0] = System.BitConverter.ToUInt16(iReadus, 6);
-                    BootloaderVersion[1] = System.BitConverter.ToUInt16(iReadus, 8);
-                    BootloaderVersion[2] = System.BitConverter.ToUInt16(iReadus, 10);
-                    AppIsValid = iReadus[12];
-                    ExternEepromIsValid = iReadus[13];
-                    AppVersion[0] = System.BitConverter.ToUInt16(iReadus, 14);
-                    AppVersion[1] = System.BitConverter.ToUInt16(iReadus, 16);
-                    AppVersion[2] = System.BitConverter.ToUInt16(iReadus, 18);
-                    AppVersion[3] = System.BitConverter.ToUInt16(iReadus, 20);
+                    BootloaderVersion[0] = System.BitConverter.ToUInt16(response, 6);
+                    BootloaderVersion[1] = System.BitConverter.ToUInt16(response, 8);
+                    BootloaderVersion[2] = System.BitConverter.ToUInt16(response, 10);
+                    AppIsValid = response[12];
+                    ExternEepromIsValid = response[13];
+                    AppVersion[0] = System.BitConverter.ToUInt16(response, 14);
+                    AppVersion[1] = System.BitConverter.ToUInt16(response, 16);
+                    AppVersion[2] = System.BitConverter.ToUInt16(response, 18);
+                    AppVersion[3] = System.BitConverter.ToUInt16(response, 20);
                 }
                 else
-                    st = Result.RESPONSEFORMATERROR;
+                    result = Result.RESPONSEFORMATERROR;
             }
-            AdjustResultCounters(st);
-            return st;
+            AdjustResultCounters(result);
+            return result;
         }
 
         // Select flash zone and invalidate
         public IModbusProtocol.Result BootloaderSelect(byte address, byte zone, byte invalidate)
         {
-            byte[] radus = new byte[256];
-            int radtop = 0;
-            radus[radtop++] = address;
-            radus[radtop++] = BootloaderFunctioncode;
-            radus[radtop++] = (byte)Subcommand.SELECT;
-            radus[radtop++] = (byte)zone;
+            byte[] buffer = new byte[256];
+            int buflen = 0;
+            buffer[buflen++] = address;
+            buffer[buflen++] = BootloaderFunctioncode;
+            buffer[buflen++] = (byte)Subcommand.SELECT;
+            buffer[buflen++] = zone;
             // Only the low bit is sent, so any odd value requests invalidation.
-            radus[radtop++] = (byte)(invalidate & 0x01);
-            byte[] iReadus;
-            int iRadLen = 3;
-            IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iReadus, iRadLen);
-            if (st == Result.SUCCESS)
+            buffer[buflen++] = (byte)(invalidate & 0x01);
+            byte[] response;
+            int resplen = 3;
+            IModbusProtocol.Result result = this.ProtocolSendReceive(buffer, buflen, out response, resplen);
+            if (result == Result.SUCCESS)
             {
-                if (iReadus.Length!=iRadLen || iReadus[2]!=radus[2])
-                    st = Result.RESPONSEFORMATERROR;
+                if (response.Length!=resplen || response[2]!=buffer[2])
+                    result = Result.RESPONSEFORMATERROR;
             }
-            AdjustResultCounters(st);
-            return st;
+            AdjustResultCounters(result);
+            return result;
         }
 
         // Program a block of bytes
         public IModbusProtocol.Result BootloaderProgramBlock(byte address, UInt32 TargetAddress, byte[] data)
         {
-            byte[] radus = new byte[256];
-            int radtop = 0;
-            radus[radtop++] = address;
-            radus[radtop++] = BootloaderFunctioncode;
-            radus[radtop++] = (byte)Subcommand.PROGRAMBLOCK;
+            byte[] buffer = new byte[256];
+            int buflen = 0;
+            buffer[buflen++] = address;
+            buffer[buflen++] = BootloaderFunctioncode;
+            buffer[buflen++] = (byte)Subcommand.PROGRAMBLOCK;
             // The target address goes out least significant byte first.
-            radus[radtop++] = (byte)(TargetAddress & 0xFF);
-            radus[radtop++] = (byte)((TargetAddress >> 8) & 0xFF);
-            radus[radtop++] = (byte)((TargetAddress >> 16) & 0xFF);
-            radus[radtop++] = (byte)((TargetAddress >> 24) & 0xFF);
+            buffer[buflen++] = (byte)(TargetAddress & 0xFF);
+            buffer[buflen++] = (byte)((TargetAddress >> 8) & 0xFF);
+            buffer[buflen++] = (byte)((TargetAddress >> 16) & 0xFF);
+            buffer[buflen++] = (byte)((TargetAddress >> 24) & 0xFF);
             // The length field is one byte, so data longer than 255 bytes gets a wrong length, and
             // longer than 248 bytes overflows the 256 byte request buffer.
-            radus[radtop++] = (byte)(data.Length);
-            System.Array.Copy(data, 0, radus, radtop, data.Length);
-            radtop += data.Length;
-            byte[] iReadus;
-            int iRadLen = 3;
-            IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iReadus, iRadLen);
-            if (st == Result.SUCCESS)
+            buffer[buflen++] = (byte)(data.Length);
+            System.Array.Copy(data, 0, buffer, buflen, data.Length);
+            buflen += data.Length;
+            byte[] response;
+            int resplen = 3;
+            IModbusProtocol.Result result = this.ProtocolSendReceive(buffer, buflen, out response, resplen);
+            if (result == Result.SUCCESS)
             {
-                if (iReadus.Length != iRadLen || iReadus[2]!=radus[2])
-                    st = Result.RESPONSEFORMATERROR;
+                if (response.Length != resplen || response[2]!=buffer[2])
+                    result = Result.RESPONSEFORMATERROR;
             }
-            AdjustResultCounters(st);
-            return st;
+            AdjustResultCounters(result);
+            return result;
         }
 
         // Get Valid response value
         public IModbusProtocol.Result BootloaderGetValid(byte address, ref byte valid)
         {
-            byte[] radus = new byte[256];
-            int radtop = 0;
-            radus[radtop++] = address;
-            radus[radtop++] = BootloaderFunctioncode;
-            radus[radtop++] = (byte)Subcommand.GETVALID;
-            byte[] iReadus;
-            int iRadLen = 5;
-            IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iReadus, iRadLen);
-            if (st == Result.SUCCESS)
+            byte[] buffer = new byte[256];
+            int buflen = 0;
+            buffer[buflen++] = address;
+            buffer[buflen++] = BootloaderFunctioncode;
+            buffer[buflen++] = (byte)Subcommand.GETVALID;
+            byte[] response;
+            int resplen = 5;
+            IModbusProtocol.Result result = this.ProtocolSendReceive(buffer, buflen, out response, resplen);
+            if (result == Result.SUCCESS)
             {
                 // The valid flag is read from index 4 and is left unchanged on failure.
-                if (iReadus.Length >= iRadLen && iReadus[2] == radus[2])
-                    valid = iReadus[4];
+                if (response.Length >= resplen && response[2] == buffer[2])
+                    valid = response[4];
                 else
-                    st = Result.RESPONSEFORMATERROR;
+                    result = Result.RESPONSEFORMATERROR;
             }
-            AdjustResultCounters(st);
-            return st;
+            AdjustResultCounters(result);
+            return result;
         }
 
         // Program to the end of the programming record with no data, closing out the transaction.
         public IModbusProtocol.Result BootloaderProgramEnd(byte address)
         {
-            byte[] radus = new byte[256];
-            int radtop = 0;
-            radus[radtop++] = address;
-            radus[radtop++] = BootloaderFunctioncode;
-            radus[radtop++] = (byte)Subcommand.PROGRAMEND;
-            byte[] iReadus;
-            int iRadLen = 3;
-            IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iReadus, iRadLen);
-            if (st == Result.SUCCESS)
+            byte[] buffer = new byte[256];
+            int buflen = 0;
+            buffer[buflen++] = address;
+            buffer[buflen++] = BootloaderFunctioncode;
+            buffer[buflen++] = (byte)Subcommand.PROGRAMEND;
+            byte[] response;
+            int resplen = 3;
+            IModbusProtocol.Result result = this.ProtocolSendReceive(buffer, buflen, out response, resplen);
+            if (result == Result.SUCCESS)
             {
-                if (iReadus.Length != iRadLen || iReadus[2]!=radus[2])
-                    st = Result.RESPONSEFORMATERROR;
+                if (response.Length != resplen || response[2]!=buffer[2])
+                    result = Result.RESPONSEFORMATERROR;
             }
-            AdjustResultCounters(st);
-            return st;
+            AdjustResultCounters(result);
+            return result;
         }
 
         // Exit Bootloader and jump to the application
         public IModbusProtocol.Result BootloaderStartApp(byte address)
         {
-            byte[] radus = new byte[256];
-            int radtop = 0;
-            radus[radtop++] = address;
-            radus[radtop++] = BootloaderFunctioncode;
-            radus[radtop++] = (byte)Subcommand.STARTAPP;
-            byte[] iReadus;
-            int iRadLen = 3;
+            byte[] buffer = new byte[256];
+            int buflen = 0;
+            buffer[buflen++] = address;
+            buffer[buflen++] = BootloaderFunctioncode;
+            buffer[buflen++] = (byte)Subcommand.STARTAPP;
+            byte[] response;
+            int resplen = 3;
             // A 3 byte echo is required, so a device that jumps to its application without
             // answering is reported as a failure.
-            IModbusProtocol.Result st = this.ProtocolSendReceive(radus, radtop, out iReadus, iRadLen);
-            if (st == Result.SUCCESS)
+            IModbusProtocol.Result result = this.ProtocolSendReceive(buffer, buflen, out response, resplen);
+            if (result == Result.SUCCESS)
             {
-                if (iReadus.Length != iRadLen || iReadus[2]!=radus[2])
-                    st = Result.RESPONSEFORMATERROR;
+                if (response.Length != resplen || response[2]!=buffer[2])
+                    result = Result.RESPONSEFORMATERROR;
             }
-            AdjustResultCounters(st);
-            return st;
+            AdjustResultCounters(result);
+            return result;
         }
 
     }
