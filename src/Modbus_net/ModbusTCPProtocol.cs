@@ -38,7 +38,7 @@ namespace Modbus_net
             mTransactionFunctioncode = query[1];
 
             // Framed once, outside the loop, so every retry reuses the same transaction ID.
-            byte[] atest = FrameMessage(query, querylength);
+            byte[] frame = FrameMessage(query, querylength);
                 
             
             byte trycount= 0;
@@ -48,7 +48,7 @@ namespace Modbus_net
                 result = Result.SUCCESS;
                 try  // also recover from error  System.IO.IOException write error
                 {
-                    WriteBufferToTransportLayer(atest, atest.Length);
+                    WriteBufferToTransportLayer(frame, frame.Length);
                 }
                 catch (Exception )
                 {
@@ -90,26 +90,26 @@ namespace Modbus_net
 
         private byte[] FrameMessage(byte[] message, int length)
         {
-            byte[] response = new byte[6+length];
+            byte[] frame = new byte[6+length];
             // Incremented before use and wraps at 65535 to 0; GetResponse compares against this
             // same value.
             mTransactionID++;
 
             // Format the header
-            response[0] = (byte)(mTransactionID >> 8);
-            response[1] = (byte)mTransactionID;
+            frame[0] = (byte)(mTransactionID >> 8);
+            frame[1] = (byte)mTransactionID;
             // Protocol identifier is 0 for Modbus; GetResponse rejects anything else.
-            response[2] = 0;
-            response[3] = 0;
+            frame[2] = 0;
+            frame[3] = 0;
             // The length covers the unit address and PDU only, e.g. a 6-byte read request gives
             // 0x0006.
-            response[4] = (byte)(length >> 8);
-            response[5] = (byte)length;
+            frame[4] = (byte)(length >> 8);
+            frame[5] = (byte)length;
 
             // Copy the message
-            Array.Copy(message, 0, response, 6, length);
+            Array.Copy(message, 0, frame, 6, length);
 
-            return response;
+            return frame;
         }
 
 
