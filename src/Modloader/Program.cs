@@ -45,7 +45,7 @@ namespace Modloader
         static bool bReload = false;
         static int ApplicationProgramBlocksize = 128;
         static int ExternEepromBlocksize = 128;
-        static bool bRtuTcp = false;
+        static bool bSerial = false;
 
         static AppDataFile ApplicationFile;
         static DataFile ExternEepromFile;
@@ -85,30 +85,28 @@ namespace Modloader
             try { if (!cmdLine.Parse(args)) { LogCommandLineError("Global return code: " + ExitCode.CommandLineError.ToString(), args); return (int)ExitCode.CommandLineError; } }
             catch (Exception) { LogCommandLineError("Global return code: " + ExitCode.CommandLineError.ToString(), args); return (int)ExitCode.CommandLineError; }
 
-            // Note the inverted flag: bRtuTcp is true for "serial" and false for "tcp". Every
-            // later branch on bRtuTcp takes the serial path when it is true.
-            if (cmdSelectProtocol.Value.ToLower().Equals("tcp")) { bRtuTcp = false; }
-            else if (cmdSelectProtocol.Value.ToLower().Equals("serial")) { bRtuTcp = true; }
+            if (cmdSelectProtocol.Value.ToLower().Equals("tcp")) { bSerial = false; }
+            else if (cmdSelectProtocol.Value.ToLower().Equals("serial")) { bSerial = true; }
             else { Console.WriteLine("Specify communication protocol: tcp or serial"); LogCommandLineError("Global return code: " + ExitCode.CommandLineError.ToString(), args); return (int)ExitCode.CommandLineError; }
 
-            CmdLineString cmdOppComport = new CmdLineString("Comport", eUsage.Fixed, "PC serial port");
+            CmdLineString cmdComport = new CmdLineString("Comport", eUsage.Fixed, "PC serial port");
             // The range 300..19200 applies only to the application baud rate. The bootloader
             // always runs at cBootloaderBaudrate.
-            CmdLineInt cmdOppBaudrate = new CmdLineInt("Baudrate", eUsage.Fixed, "Baud rate (300, 1200, 2400, 4800, 9600, 19200)", 300, 19200);
-            CmdLineString cmdOppIpAddress = new CmdLineString("IP address", eUsage.Fixed, "IP Address");
-            CmdLineInt cmdOppPort = new CmdLineInt("Port", eUsage.Fixed, "Port (1 - 65535 )", 1, 65535);
+            CmdLineInt cmdAppBaudrate = new CmdLineInt("Baudrate", eUsage.Fixed, "Baud rate (300, 1200, 2400, 4800, 9600, 19200)", 300, 19200);
+            CmdLineString cmdAppIpAddress = new CmdLineString("IP address", eUsage.Fixed, "IP Address");
+            CmdLineInt cmdAppPort = new CmdLineInt("Port", eUsage.Fixed, "Port (1 - 65535 )", 1, 65535);
             CmdLineString cmdBootloaderIpAddress = new CmdLineString("IP address (boot)", eUsage.Fixed, "IP Address for bootloader");
             CmdLineInt cmdBootloaderPort = new CmdLineInt("Port (boot)", eUsage.Fixed, "Port for bootloader (1 - 65535 )", 1, 65535);
             CmdLineSwitch cmdReload = new CmdLineSwitch("r", eUsage.Optional, "Reload same software version");
-            if (bRtuTcp)
+            if (bSerial)
             {
-                cmdLine.RegisterParameter(cmdOppComport);
-                cmdLine.RegisterParameter(cmdOppBaudrate);
+                cmdLine.RegisterParameter(cmdComport);
+                cmdLine.RegisterParameter(cmdAppBaudrate);
             }
             else
             {
-                cmdLine.RegisterParameter(cmdOppIpAddress);
-                cmdLine.RegisterParameter(cmdOppPort);
+                cmdLine.RegisterParameter(cmdAppIpAddress);
+                cmdLine.RegisterParameter(cmdAppPort);
                 cmdLine.RegisterParameter(cmdBootloaderIpAddress);
                 cmdLine.RegisterParameter(cmdBootloaderPort);
             }
@@ -129,15 +127,15 @@ namespace Modloader
             if (!cmdLine.Parse(args)) { LogCommandLineError("Global return code: " + ExitCode.CommandLineError.ToString(), args); return (int)ExitCode.CommandLineError; }
 
             // store com port
-            if (bRtuTcp)
+            if (bSerial)
             {
-                ComPort = (string)cmdOppComport;
-                AppBaudrate = (uint)cmdOppBaudrate.Value;
+                ComPort = (string)cmdComport;
+                AppBaudrate = (uint)cmdAppBaudrate.Value;
             }
             else
             {
-                AppIpAddress = (string)cmdOppIpAddress;
-                AppPort = (ushort)cmdOppPort.Value;
+                AppIpAddress = (string)cmdAppIpAddress;
+                AppPort = (ushort)cmdAppPort.Value;
                 BootloaderIpAddress = (string)cmdBootloaderIpAddress;
                 BootloaderPort = (ushort)cmdBootloaderPort.Value;
                 try { CreateIPEndPoint(AppIpAddress, AppPort); CreateIPEndPoint(BootloaderIpAddress, BootloaderPort); }
@@ -165,7 +163,7 @@ namespace Modloader
             Output.LineToFile("********************************************************************************");
             Output.LineToFile(System.DateTime.Now.ToString());
             Output.LineToFile("Modloader v" + version.Major + "." + version.Minor + "." + version.Revision);
-            if (bRtuTcp) { Output.LineToFile("Communication: Serial"); }
+            if (bSerial) { Output.LineToFile("Communication: Serial"); }
             else { Output.LineToFile("Communication: TCP"); }
 
 
@@ -253,7 +251,7 @@ namespace Modloader
                 Modbus.Close();
             }
 
-            if (bRtuTcp)
+            if (bSerial)
             {
                 CreateModbusSerial(ComPort, cBootloaderBaudrate, out Modbus);
             }
@@ -279,7 +277,7 @@ namespace Modloader
                 }
             }
 
-            if (bRtuTcp)
+            if (bSerial)
             {
                 CreateModbusSerial(ComPort, AppBaudrate, out Modbus);
             }
