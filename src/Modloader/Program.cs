@@ -262,7 +262,7 @@ namespace Modloader
             // The slave id stays the same in bootloader mode. Only the transport settings change.
             CurrentSlaveId = AppSlaveId;
 
-            return OpenModbus(ref Modbus);
+            return OpenModbus();
         }
 
         static ExitCode SwitchToAppSettings()
@@ -287,14 +287,10 @@ namespace Modloader
             }
 
             CurrentSlaveId = AppSlaveId;
-            return OpenModbus(ref Modbus);
+            return OpenModbus();
         }
 
-        /// <summary>
-        /// The ref parameter is unused. The body configures the static Modbus field, which the
-        /// callers also pass in.
-        /// </summary>
-        private static ExitCode OpenModbus(ref IModbusBootloaderProtocol modbus)
+        private static ExitCode OpenModbus()
         {
             Modbus.ResponseTimeout = DefaultResponseTimeout;
             Modbus.Tries = DefaultTries;
