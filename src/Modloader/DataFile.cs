@@ -144,7 +144,7 @@ namespace Modloader
         {
             // The sum starts from 0xA5 and wraps at 16 bits. For example, data bytes 0x01 and 0x02
             // give 0xA8.
-            UInt16 fileChecksum = 0xA5;
+            UInt16 calculatedChecksum = 0xA5;
             bool success = true;
 
             /* Determine the index of the block containing the checksum */
@@ -187,7 +187,7 @@ namespace Modloader
                 // Add all non-checksum bytes to the new checksum value.
                 for (int j = startIndex; j < endIndex; j++)
                 {
-                    fileChecksum += (UInt16)(data[j]);
+                    calculatedChecksum += data[j];
                 }
                 if (isFinalData)
                 {
@@ -201,7 +201,7 @@ namespace Modloader
             success = fileData.GetDatabytesAt(fileData.GetHighestAddress() - 0x01, 2, out checksumBuffer);
             if (success)
             {
-                UInt16 calculatedChecksum = BitConverter.ToUInt16(checksumBuffer, 0);
+                UInt16 fileChecksum = BitConverter.ToUInt16(checksumBuffer, 0);
                 success = fileChecksum == calculatedChecksum;
             }
 
