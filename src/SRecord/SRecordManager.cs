@@ -111,7 +111,7 @@ namespace SRecord
 		{
 			// Stays 0 when the list holds no data records, which is indistinguishable from a real
 			// lowest address of 0.
-			UInt32 mint = 0;
+			UInt32 lowest = 0;
 			bool bFirstRecordAddress = false;
 			foreach (SRecord rec in recs)
 			{
@@ -119,17 +119,17 @@ namespace SRecord
 				{
 					if (bFirstRecordAddress)
 					{
-						if (rec.MemoryAddress < mint)
-							mint = rec.MemoryAddress;
+						if (rec.MemoryAddress < lowest)
+							lowest = rec.MemoryAddress;
 					}
 					else
 					{
-						mint = rec.MemoryAddress;
+						lowest = rec.MemoryAddress;
 						bFirstRecordAddress = true;
 					}
 				}
 			}
-			return mint;
+			return lowest;
 		}
 
 		/// <summary>
@@ -138,7 +138,7 @@ namespace SRecord
 		/// <returns></returns>
 		public UInt32 GetHighestAddress()
 		{
-			UInt32 mint = 0;
+			UInt32 highest = 0;
 			bool bFirstRecordAddress = false;
 			foreach (SRecord rec in recs)
 			{
@@ -147,30 +147,30 @@ namespace SRecord
 					if (bFirstRecordAddress)
 					{
 						// The end address is inclusive: a 16 byte record at 0x1000 ends at 0x100F.
-						if (rec.MemoryAddress + rec.DataByteCount - 1 > mint)
-							mint = (UInt32)(rec.MemoryAddress + rec.DataByteCount - 1);
+						if (rec.MemoryAddress + rec.DataByteCount - 1 > highest)
+							highest = (UInt32)(rec.MemoryAddress + rec.DataByteCount - 1);
 					}
 					else
 					{
-						mint = (UInt32)(rec.MemoryAddress + rec.DataByteCount - 1);
+						highest = (UInt32)(rec.MemoryAddress + rec.DataByteCount - 1);
 						bFirstRecordAddress = true;
 					}
 				}
 			}
-			return mint;
+			return highest;
 		}
 
 		public UInt32 GetDataByteCount()
 		{
-			UInt32 mint = 0;
+			UInt32 byteCount = 0;
 			foreach (SRecord rec in recs)
 			{
 				if (rec.RecordType == 1 || rec.RecordType == 2 || rec.RecordType == 3)
 				{
-					mint += (UInt32)rec.DataByteCount;
+					byteCount += (UInt32)rec.DataByteCount;
 				}
 			}
-			return mint;
+			return byteCount;
 		}
 
 		public int GetNumberOfRecords()
