@@ -309,7 +309,7 @@ namespace Modbus_net
                 byte[] response;
                 // Coils are packed eight per byte, rounded up, e.g. 10 coils -> 2 bytes, reply
                 // length 3 + 2 = 5.
-                int bytecount= (((int)coilcount) + 7) / 8;
+                int bytecount= (coilcount + 7) / 8;
                 int resplen = 3 + bytecount;
                 Result result = ProtocolSendReceive(buffer, buflen, out response, resplen );
                 if (result == Result.SUCCESS)
@@ -629,7 +629,7 @@ namespace Modbus_net
             { 
                 // 0x01 is ReadCoils 
                 int coilcount= (Query[4] * 256) + Query[5]; 
-                int bytecount= (((int) coilcount) + 7) / 8; 
+                int bytecount= (coilcount + 7) / 8; 
                 int resplen = 3 + bytecount;    // 3=\x01\x01\n 
                 return resplen; 
             }
@@ -637,7 +637,7 @@ namespace Modbus_net
             { 
                 // 0x02 is ReadDiscreteCoils 
                 int coilcount= (Query[4] * 256) + Query[5]; 
-                int bytecount= (((int) coilcount) + 7) / 8; 
+                int bytecount= (coilcount + 7) / 8; 
                 int resplen = 3 + bytecount;    // 3=\x01\x01\n 
                 return resplen; 
             } 

@@ -21,7 +21,7 @@ namespace Modloader
         /// </summary>
         private const uint cAddrOffset = 0x10000000;
 
-        private const uint cRecipesStartAddr = 0x10000000;
+        private const uint cRecipesStartAddr = cAddrOffset;
         private const uint cRecipesChecksumAddr = cRecipesStartAddr;
         private const uint cRecipesSignatureAddr = cRecipesStartAddr + 4;
         private const uint cRecipesSizeAddr = cRecipesStartAddr + 8;
@@ -463,7 +463,7 @@ namespace Modloader
                     RefChecksum = (uint)((data[3] << 24) | (data[2] << 16) | (data[1] << 8) | (data[0] << 0));
                     // Rounds the length up to a multiple of 4 so whole words are summed, e.g. 45
                     // becomes 48.
-                    success = this.CalculateChecksum(startAddress, length + ((length % 4) != 0 ? ((uint)4 - (length % 4)) : 0), out CalculatedChecksum);
+                    success = this.CalculateChecksum(startAddress, length + ((length % 4) != 0 ? (4 - (length % 4)) : 0), out CalculatedChecksum);
                 }
             }
             if (success)
