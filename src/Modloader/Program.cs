@@ -586,10 +586,9 @@ namespace Modloader
             // This sets the number of tries again, because SwitchToBootloader uses the connection
             // it was given.
             Modbus.Tries = DefaultFewerTries;
-            short[] TempData = { 0x0001 };
             // Writing 1 to holding register 0xF9 asks the application to reset into the
             // bootloader.
-            IModbusProtocol.Result ModbusRet = Modbus.WriteMultipleHoldingRegisters(CurrentSlaveId, 0xF9, 1, TempData);
+            IModbusProtocol.Result ModbusRet = Modbus.WriteMultipleHoldingRegisters(CurrentSlaveId, 0xF9, 1, new short[] { 0x0001 });
             if (ModbusRet == IModbusProtocol.Result.SUCCESS)
             {
                 // The wait gives the device time to reboot before the connection is rebuilt with
